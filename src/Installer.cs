@@ -243,6 +243,15 @@ $report | ConvertTo-Json -Depth 6 -Compress
         }
     }
 
+    internal static class Installer
+    {
+        public static readonly System.Text.RegularExpressions.Regex CodeFormat = new System.Text.RegularExpressions.Regex("^[A-Za-z0-9_-]{43}$");
+
+        public static State Install(string code, Action<string> progress) { throw new NotImplementedException(); }
+
+        public static void Uninstall(State state, Action<string> progress) { throw new NotImplementedException(); }
+    }
+
     static class Program
     {
         [STAThread]
@@ -268,6 +277,9 @@ $report | ConvertTo-Json -Depth 6 -Compress
             if (args.Length == 2 && args[0] == "--self-test-forget") { Scep.DeleteMachineKey(args[1], false); return 0; }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            if (args.Length == 1 && args[0] == "--uninstall")
+                return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator) ? Uninstall() : Elevate(args);
+            if (args.Length == 2 && args[0] == "--preview") return Preview(args[1]);
             return StoreApplication.Run(args);
         }
 
@@ -290,7 +302,7 @@ $report | ConvertTo-Json -Depth 6 -Compress
 
         private static int Preview(string file, bool launcher = false)
         {
-            using (Form f = launcher ? (Form)new VpnForm(true) : new SetupForm(true))
+            using (Form f = launcher ? (Form)new StoreForm(true) : new StoreForm(true))
             {
                 f.StartPosition = FormStartPosition.Manual;
                 f.Location = new System.Drawing.Point(-4000, -4000);
@@ -308,7 +320,7 @@ $report | ConvertTo-Json -Depth 6 -Compress
 
         private static int PreviewSetup(string file)
         {
-            using (var form = new SetupForm(true) { StartPosition = FormStartPosition.Manual, Location = new System.Drawing.Point(-4000, -4000), ShowInTaskbar = false })
+            using (var form = new StoreForm(true) { StartPosition = FormStartPosition.Manual, Location = new System.Drawing.Point(-4000, -4000), ShowInTaskbar = false })
             {
                 form.Show();
                 Application.DoEvents();

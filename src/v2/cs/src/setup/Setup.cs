@@ -330,4 +330,8 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
             return text.Length > 300 ? text.Substring(0, 300) : text;
         }
     }
+    /// <summary>A setup step that failed, with a message for the person.</summary>
+    internal sealed class SetupException : Exception {
+        public SetupException(string message) : base(message) { }
+    }
 }
