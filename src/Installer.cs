@@ -17,7 +17,7 @@ namespace EldeLio.Setup
 {
     internal static class Posture
     {
-        private const string Api = "https://app.vendor.example/api/v1/host-report/";
+        private static string Api { get { return StoreProtocol.Api + "api/v1/host-report/"; } }
 
         public const string CollectScript = @"
 $ErrorActionPreference = 'SilentlyContinue'

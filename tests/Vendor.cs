@@ -4,17 +4,21 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using EldeLio.Setup;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>The vendor's server stand-in (stubs/Server), started once for the test run on a free port.</summary>
+/// <summary>The vendor's server stand-in (stubs/Server) on a free port: one shared by the tests, or a new one.</summary>
 static class Vendor
 {
     public const string Challenge = "Test_challenge-0123456789abcdefghijklmnopqr";
     public static readonly List<string> Printed = new List<string>();
     static readonly Lazy<string> started = new Lazy<string>(Start);
     public static string Url { get { return started.Value; } }
+
+    /// <summary>A one-use setup code from the stand-in's portal at OU_API.</summary>
+    public static string SetupCode() { return (string)StoreProtocol.Post("portal/setup-code", new Dictionary<string, object>())["code"]; }
 
     public static string Root
     {
@@ -26,7 +30,7 @@ static class Vendor
         }
     }
 
-    static string Start()
+    public static string Start()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -1,7 +1,13 @@
 // Stand-in for the vendor's server, for runs and tests on this machine: an HTTP server on 127.0.0.1 that serves
-// the vendor's SCEP certificate authority for real. At start it makes a root, an issuer under it and an RA;
-// GET /scep?operation=GetCACert answers the RA certificate, POST /scep?operation=PKIOperation decrypts the
-// request, checks its challengePassword and answers a CertRep with a certificate signed by the issuer.
+// the vendor's API for real, for one account of the brand "Family Safe VPN".
+// - POST api/v1/pairing and api/v1/pairing/{id}: a PC's request to join the account. Visiting its browser_uri
+//   (GET /pair?id=...) is the person signing in and approving it; a PC name the account already set up answers
+//   recovery with that device's id instead.
+// - POST /portal/setup-code: the portal's "copy setup code", a one-use code; POST api/v1/setup redeems one into
+//   the PC's configuration (404 for an unknown code, 410 for a used one).
+// - The SCEP certificate authority at /scep: at start it makes a root, an issuer under it and an RA;
+//   GET ?operation=GetCACert answers the RA certificate, POST ?operation=PKIOperation decrypts the request,
+//   checks its challengePassword and answers a CertRep with a certificate signed by the issuer.
 // Usage: dotnet Server.dll PORT [CHALLENGE...]   (each CHALLENGE is accepted besides the setup flow's own)
 using System.Formats.Asn1;
 using System.Net;
@@ -9,6 +15,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 
 const string MessageType = "2.16.840.1.113733.1.9.2", PkiStatus = "2.16.840.1.113733.1.9.3", FailInfo = "2.16.840.1.113733.1.9.4";
 const string SenderNonce = "2.16.840.1.113733.1.9.5", RecipientNonce = "2.16.840.1.113733.1.9.6", TransactionId = "2.16.840.1.113733.1.9.7";
@@ -19,6 +27,10 @@ var start = DateTimeOffset.UtcNow.AddHours(-1);
 var root = Certificate("Family Safe VPN Root", null, true, 10);
 var issuer = Certificate("Family Safe VPN Issuer", root, true, 5);
 var ra = Certificate("Family Safe VPN RA", issuer, false, 4);
+var pairings = new Dictionary<string, Pairing>();
+var codes = new Dictionary<string, bool>();    // setup code: used
+var devices = new Dictionary<string, string>(); // PC name: device id
+var tokens = new HashSet<string>();             // report tokens issued at setup
 
 var listener = new HttpListener();
 listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
@@ -35,10 +47,12 @@ while (true) {
         Console.WriteLine("refused " + context.Request.Url.AbsolutePath + ": " + e.Message);
         (status, type, answer) = (400, "text/plain", Encoding.UTF8.GetBytes(e.Message));
     }
-    context.Response.StatusCode = status;
-    context.Response.ContentType = type;
-    context.Response.OutputStream.Write(answer);
-    context.Response.Close();
+    try {
+        context.Response.StatusCode = status;
+        context.Response.ContentType = type;
+        context.Response.OutputStream.Write(answer);
+        context.Response.Close();
+    } catch (ObjectDisposedException) { } // HttpListener answered it already (a POST without a length)
 }
 
 byte[] Handle(HttpListenerRequest request, ref int status, ref string type) {
@@ -48,9 +62,55 @@ byte[] Handle(HttpListenerRequest request, ref int status, ref string type) {
     string path = request.Url.AbsolutePath, operation = request.QueryString["operation"];
     if (path == "/scep" && operation == "GetCACert") { type = "application/x-x509-ca-cert"; return ra.RawData; }
     if (path == "/scep" && operation == "PKIOperation" && request.HttpMethod == "POST") { type = "application/x-pki-message"; return Enroll(body); }
+    type = "application/json";
+    var json = request.HttpMethod == "POST" && body.Length > 0 ? JsonNode.Parse(body) : null;
+    string Field(string name) => json?[name]?.GetValue<string>();
+    Pairing pairing = null;
+    if (path == "/api/v1/pairing") {
+        string id = Random(), baseUri = request.Url.GetLeftPart(UriPartial.Authority) + "/";
+        pairings[id] = pairing = new Pairing { DeviceName = Field("device_name"), Secret = Random(), Expires = DateTime.UtcNow.AddMinutes(10) };
+        string code = Convert.ToHexString(RandomNumberGenerator.GetBytes(3));
+        return Json(new { id, code, secret = pairing.Secret, browser_uri = baseUri + "pair?id=" + id, expires_in = 600 });
+    }
+    if (path.StartsWith("/api/v1/pairing/") && pairings.TryGetValue(path.Substring(16), out pairing) && pairing.Secret == Field("secret") && pairing.Expires > DateTime.UtcNow) {
+        if (pairing.DeviceId != null) return Json(new { status = "recovery", device_id = pairing.DeviceId });
+        if (pairing.Capability != null) return Json(new { status = "approved", brand = "FamilySafeVPN", capability = pairing.Capability });
+        return Json(new { status = "pending" });
+    }
+    if (path == "/pair" && pairings.TryGetValue(request.QueryString["id"] ?? "", out pairing) && pairing.Expires > DateTime.UtcNow) {
+        type = "text/html";
+        if (devices.TryGetValue(pairing.DeviceName ?? "", out string existing)) pairing.DeviceId = existing;
+        else pairing.Capability ??= NewCode();
+        Console.WriteLine("approved pairing of " + pairing.DeviceName + (pairing.DeviceId != null ? ", already set up as " + pairing.DeviceId : ""));
+        return Encoding.UTF8.GetBytes("<p>Family Safe VPN: this PC is approved. Return to the app.</p>");
+    }
+    if (path == "/portal/setup-code" && request.HttpMethod == "POST") return Json(new { code = NewCode() });
+    if (path == "/api/v1/setup" && codes.TryGetValue(Field("code") ?? "", out bool used)) {
+        if (used) { status = 410; return Json(new { error = "This setup code was already used." }); }
+        codes[Field("code")] = true;
+        string baseUri = request.Url.GetLeftPart(UriPartial.Authority) + "/", deviceId = "pc-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
+        string challenge = Random(), token = Random();
+        devices[Field("device_name") ?? ""] = deviceId;
+        challenges.Add(challenge);
+        tokens.Add(token);
+        Console.WriteLine("set up " + Field("device_name") + " as " + deviceId);
+        return Json(new { brand = "FamilySafeVPN", connection = "Family Safe VPN", server = "vpn.vendor.example", device_id = deviceId, device_name = Field("device_name"),
+            identity = deviceId + ".devices.vendor.example", portal = baseUri + "portal/", scep = baseUri + "scep", challenge, report_token = token,
+            root = Convert.ToBase64String(root.RawData), issuer = Convert.ToBase64String(issuer.RawData) });
+    }
     status = 404;
-    return Encoding.UTF8.GetBytes("not found");
+    return Json(new { error = "not found" });
 }
+
+string NewCode() {
+    string code = Random();
+    codes[code] = false;
+    return code;
+}
+
+static string Random() { return Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
+
+static byte[] Json(object value) { return JsonSerializer.SerializeToUtf8Bytes(value); }
 
 // A PKCSReq in, a CertRep out (RFC 8894).
 byte[] Enroll(byte[] body) {
@@ -114,4 +174,9 @@ X509Certificate2 Certificate(string name, X509Certificate2 by, bool authority, i
     if (by == null) return request.CreateSelfSigned(start, start.AddYears(years));
     using var signed = request.Create(by, start, start.AddYears(years), RandomNumberGenerator.GetBytes(16));
     return signed.CopyWithPrivateKey(key);
+}
+
+sealed class Pairing {
+    public string DeviceName, Secret, Capability, DeviceId;
+    public DateTime Expires;
 }

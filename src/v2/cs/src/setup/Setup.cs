@@ -21,7 +21,7 @@ using Microsoft.Win32;
 namespace EldeLio.Setup {
     internal static class Machine {
         private const string SettingsKey = @"SOFTWARE\Larkfield Labs\Desktop\";
-        private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+        internal const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
         private const string DnsPolicy = @"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient";
         private const string TaskName = @"\FamilySafeVPNDesktop\Keep protected";
         private const string ReportTaskName = @"\FamilySafeVPNDesktop\Report security state";
