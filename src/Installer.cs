@@ -247,9 +247,83 @@ $report | ConvertTo-Json -Depth 6 -Compress
     {
         public static readonly System.Text.RegularExpressions.Regex CodeFormat = new System.Text.RegularExpressions.Regex("^[A-Za-z0-9_-]{43}$");
 
-        public static State Install(string code, Action<string> progress) { throw new NotImplementedException(); }
+        /// <summary>Configures this PC with a one-use setup code. Runs elevated.</summary>
+        public static State Install(string code, Action<string> progress)
+        {
+            progress("Redeeming the setup code.");
+            var setup = StoreProtocol.Post("api/v1/setup", new Dictionary<string, object> { { "code", code }, { "device_name", Environment.MachineName } });
+            string token = (string)setup["report_token"];
+            if (!CodeFormat.IsMatch(token)) throw new SetupException("The account answered with a report key this app cannot use.");
+            var state = new State
+            {
+                Brand = StoreProtocol.BrandName((string)setup["brand"]), Connection = (string)setup["connection"], DeviceId = (string)setup["device_id"],
+                DeviceName = (string)setup["device_name"], Identity = (string)setup["identity"], Portal = (string)setup["portal"],
+                KeyContainer = Brand.LocalKey + "-" + setup["device_id"], InstalledAt = DateTime.UtcNow
+            };
+            var root = new X509Certificate2(Convert.FromBase64String((string)setup["root"]));
+            var issuer = new X509Certificate2(Convert.FromBase64String((string)setup["issuer"]));
 
-        public static void Uninstall(State state, Action<string> progress) { throw new NotImplementedException(); }
+            progress("Enrolling this PC's certificate.");
+            string scep = (string)setup["scep"];
+            X509Certificate2 certificate;
+            using (RSACryptoServiceProvider key = Scep.MachineKey(state.KeyContainer, true, false))
+            {
+                var ra = new X509Certificate2(Scep.Fetch(scep + "?operation=GetCACert", null, null));
+                byte[] spki = Scep.SubjectPublicKeyInfo(key);
+                byte[] digest, nonce = new byte[16];
+                using (var hash = SHA256.Create()) digest = hash.ComputeHash(spki);
+                using (var random = RandomNumberGenerator.Create()) random.GetBytes(nonce);
+                var signer = Scep.Signer(key, state.Identity);
+                byte[] request = Scep.PkcsReq(Scep.CertificateRequest(key, state.Identity, (string)setup["challenge"]), ra, signer, Scep.Hex(digest), nonce);
+                certificate = Scep.CertRep(Scep.Fetch(scep + "?operation=PKIOperation", request, "application/x-pki-message"), signer, ra, spki).CopyWithPrivateKey(key);
+            }
+            Machine.AddMachineCertificate(certificate, state.Brand);
+            state.MachineThumbprint = certificate.Thumbprint;
+            state.IssuerThumbprint = issuer.Thumbprint;
+            state.RootThumbprint = root.Thumbprint;
+            if (!Machine.HasCertificate(StoreName.CertificateAuthority, issuer.Thumbprint)) { Machine.AddIntermediate(issuer); state.IssuerAdded = true; }
+            if (!Machine.HasCertificate(StoreName.Root, root.Thumbprint)) { Machine.AddRestrictedRoot(root, state.Brand); state.RootAdded = true; }
+
+            progress("Setting up the VPN.");
+            string issuerFile = Path.Combine(Machine.DataFolder, "issuer.cer");
+            Directory.CreateDirectory(Machine.DataFolder);
+            File.WriteAllBytes(issuerFile, issuer.RawData);
+            try { Machine.AddVpn(state.Connection, (string)setup["server"], issuerFile); }
+            finally { File.Delete(issuerFile); }
+            state.SmartNameResolutionBefore = Machine.SetSmartNameResolutionOff();
+            state.SmartNameResolutionChanged = state.SmartNameResolutionBefore != 1;
+            Machine.AddKeepConnectedTask(state.Connection);
+            Posture.SaveToken(token);
+            Machine.AddReportTask();
+            Machine.AddShortcuts(state.Brand);
+            Machine.Register(state.Brand, state.Connection, state.Portal);
+            state.Save();
+
+            progress("Connecting.");
+            string detail;
+            Machine.Connect(state.Connection, out detail);
+            return state;
+        }
+
+        /// <summary>Puts the PC back as it was before Install, as far as the state records what Install did.</summary>
+        public static void Uninstall(State state, Action<string> progress)
+        {
+            progress("Removing the VPN.");
+            Machine.RemoveVpn(state.Connection);
+            Machine.RemoveKeepConnectedTask();
+            Machine.RemoveReportTask();
+            Machine.RemoveShortcuts(state.Brand);
+            if (state.SmartNameResolutionChanged) Machine.RestoreSmartNameResolution(state.SmartNameResolutionBefore);
+
+            progress("Removing the certificates.");
+            Machine.RemoveCertificate(StoreName.My, state.MachineThumbprint);
+            if (state.IssuerAdded) Machine.RemoveCertificate(StoreName.CertificateAuthority, state.IssuerThumbprint);
+            if (state.RootAdded) Machine.RemoveCertificate(StoreName.Root, state.RootThumbprint);
+            Scep.DeleteMachineKey(state.KeyContainer, false);
+            Posture.DeleteToken();
+            Machine.Unregister();
+            State.Delete();
+        }
     }
 
     static class Program

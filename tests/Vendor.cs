@@ -17,6 +17,9 @@ static class Vendor
     static readonly Lazy<string> started = new Lazy<string>(Start);
     public static string Url { get { return started.Value; } }
 
+    /// <summary>The Windows tools' stand-ins (stubs/bin) come first on PATH.</summary>
+    static Vendor() { Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")); }
+
     /// <summary>A one-use setup code from the stand-in's portal at OU_API.</summary>
     public static string SetupCode() { return (string)StoreProtocol.Post("portal/setup-code", new Dictionary<string, object>())["code"]; }
 

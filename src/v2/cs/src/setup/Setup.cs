@@ -263,8 +263,26 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
                 environment).Output;
         }
 
-        public static void AddShortcuts(string name) { }
-        public static void RemoveShortcuts(string name) { }
+        public static void AddShortcuts(string name) {
+            PowerShell(@"
+$ErrorActionPreference = 'Stop'
+$shell = New-Object -ComObject WScript.Shell
+foreach ($folder in $env:OU_DESKTOP, $env:OU_START) {
+  $link = $shell.CreateShortcut([IO.Path]::Combine($folder, $env:OU_NAME + '.lnk'))
+  $link.TargetPath = $env:OU_TARGET
+  $link.Save()
+}
+", ShortcutEnvironment(name));
+        }
+
+        public static void RemoveShortcuts(string name) {
+            PowerShell(@"
+foreach ($folder in $env:OU_DESKTOP, $env:OU_START) {
+  $link = [IO.Path]::Combine($folder, $env:OU_NAME + '.lnk')
+  if (Test-Path -LiteralPath $link) { Remove-Item -LiteralPath $link -Force }
+}
+", ShortcutEnvironment(name));
+        }
         private static string CommonDesktop { get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory); } }
         private static string CommonStartMenu { get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms); } }
         private static Dictionary<string,string> ShortcutEnvironment(string name) {
@@ -288,9 +306,16 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
                 key.SetValue("Connection", connection);
                 key.SetValue("Portal", portal);
             }
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKey + Brand.LocalKey)) {
+                key.SetValue("DisplayName", displayName);
+                key.SetValue("UninstallString", "\"" + ProgramPath + "\" --uninstall");
+            }
         }
 
-        public static void Unregister() { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Larkfield Labs\Desktop\QuareTia", false); }
+        public static void Unregister() {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Larkfield Labs\Desktop\QuareTia", false);
+            Registry.LocalMachine.DeleteSubKeyTree(UninstallKey + Brand.LocalKey, false);
+        }
         public static void RemoveProgramFolderLater() {
             if (!Directory.Exists(ProgramFolder)) return;
             Process.Start(new ProcessStartInfo("cmd.exe", "/c ping 127.0.0.1 -n 4 > nul & rmdir /s /q \"" + ProgramFolder + "\"") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
@@ -299,7 +324,7 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
         public static Result Run(string file, string arguments, int timeout, bool ignoreFailure = false,
             IDictionary<string,string> environment = null) {
             if (!Path.IsPathRooted(file)) {
-                if (file != "rasdial.exe" && file != "schtasks.exe" && file != "netsh.exe") throw new SetupException("The Windows setup tool could not be verified.");
+                if (file != "rasdial.exe" && file != "schtasks.exe" && file != "netsh.exe" && file != @"WindowsPowerShell\v1.0\powershell.exe") throw new SetupException("The Windows setup tool could not be verified.");
                 file = Path.Combine(Environment.SystemDirectory, file);
             }
             ProcessStartInfo info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
