@@ -33,12 +33,18 @@ static class Vendor
         }
     }
 
-    public static string Start()
+    public static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return port;
+    }
+
+    public static string Start()
+    {
+        int port = FreePort();
         string server = Path.Combine(Root, "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
         var process = Process.Start(new ProcessStartInfo("dotnet", "\"" + server + "\" " + port + " " + Challenge) { UseShellExecute = false, RedirectStandardOutput = true });
         var listening = new System.Threading.ManualResetEventSlim();

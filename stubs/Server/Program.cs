@@ -5,6 +5,8 @@
 //   recovery with that device's id instead.
 // - POST /portal/setup-code: the portal's "copy setup code", a one-use code; POST api/v1/setup redeems one into
 //   the PC's configuration (404 for an unknown code, 410 for a used one).
+// - POST api/v1/host-report/{token}: a PC's security report, for a token issued at setup; it prints each report
+//   it accepts, answers 422 with the reason for one it cannot read and 403 for an unknown token.
 // - The SCEP certificate authority at /scep: at start it makes a root, an issuer under it and an RA;
 //   GET ?operation=GetCACert answers the RA certificate, POST ?operation=PKIOperation decrypts the request,
 //   checks its challengePassword and answers a CertRep with a certificate signed by the issuer.
@@ -30,7 +32,7 @@ var ra = Certificate("Family Safe VPN RA", issuer, false, 4);
 var pairings = new Dictionary<string, Pairing>();
 var codes = new Dictionary<string, bool>();    // setup code: used
 var devices = new Dictionary<string, string>(); // PC name: device id
-var tokens = new HashSet<string>();             // report tokens issued at setup
+var tokens = new Dictionary<string, string>();  // report token issued at setup: device id
 
 var listener = new HttpListener();
 listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
@@ -63,6 +65,17 @@ byte[] Handle(HttpListenerRequest request, ref int status, ref string type) {
     if (path == "/scep" && operation == "GetCACert") { type = "application/x-x509-ca-cert"; return ra.RawData; }
     if (path == "/scep" && operation == "PKIOperation" && request.HttpMethod == "POST") { type = "application/x-pki-message"; return Enroll(body); }
     type = "application/json";
+    if (path.StartsWith("/api/v1/host-report/") && request.HttpMethod == "POST") {
+        if (!tokens.TryGetValue(path.Substring(20), out string device)) { status = 403; return Json(new { error = "unknown report token" }); }
+        type = "text/plain";
+        string problem = null;
+        try { if (JsonNode.Parse(body)?["v"]?.ToJsonString() != "1") problem = "the report is not of version 1"; }
+        catch (JsonException e) { problem = "the report is not JSON: " + e.Message; }
+        if (problem != null) { status = 422; return Encoding.UTF8.GetBytes(problem); }
+        Console.WriteLine("report from " + device + ": " + Encoding.UTF8.GetString(body));
+        status = 204;
+        return [];
+    }
     var json = request.HttpMethod == "POST" && body.Length > 0 ? JsonNode.Parse(body) : null;
     string Field(string name) => json?[name]?.GetValue<string>();
     Pairing pairing = null;
@@ -92,7 +105,7 @@ byte[] Handle(HttpListenerRequest request, ref int status, ref string type) {
         string challenge = Random(), token = Random();
         devices[Field("device_name") ?? ""] = deviceId;
         challenges.Add(challenge);
-        tokens.Add(token);
+        tokens[token] = deviceId;
         Console.WriteLine("set up " + Field("device_name") + " as " + deviceId);
         return Json(new { brand = "FamilySafeVPN", connection = "Family Safe VPN", server = "vpn.vendor.example", device_id = deviceId, device_name = Field("device_name"),
             identity = deviceId + ".devices.vendor.example", portal = baseUri + "portal/", scep = baseUri + "scep", challenge, report_token = token,
