@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -245,7 +246,8 @@ $report | ConvertTo-Json -Depth 6 -Compress
 
     internal static class Installer
     {
-        public static readonly System.Text.RegularExpressions.Regex CodeFormat = new System.Text.RegularExpressions.Regex("^[A-Za-z0-9_-]{43}$");
+        /// <summary>The report token's format: 32 random bytes, base64url.</summary>
+        public static readonly Regex CodeFormat = new Regex("^[A-Za-z0-9_-]{43}$");
 
         /// <summary>Configures this PC with a one-use setup code. Runs elevated.</summary>
         public static State Install(string code, Action<string> progress)

@@ -78,9 +78,10 @@ byte[] Handle(HttpListenerRequest request, ref int status, ref string type) {
     }
     var json = request.HttpMethod == "POST" && body.Length > 0 ? JsonNode.Parse(body) : null;
     string Field(string name) => json?[name]?.GetValue<string>();
+    string baseUri = request.Url.GetLeftPart(UriPartial.Authority) + "/";
     Pairing pairing = null;
     if (path == "/api/v1/pairing") {
-        string id = Random(), baseUri = request.Url.GetLeftPart(UriPartial.Authority) + "/";
+        string id = Random();
         pairings[id] = pairing = new Pairing { DeviceName = Field("device_name"), Secret = Random(), Expires = DateTime.UtcNow.AddMinutes(10) };
         string code = Convert.ToHexString(RandomNumberGenerator.GetBytes(3));
         return Json(new { id, code, secret = pairing.Secret, browser_uri = baseUri + "pair?id=" + id, expires_in = 600 });
@@ -101,7 +102,7 @@ byte[] Handle(HttpListenerRequest request, ref int status, ref string type) {
     if (path == "/api/v1/setup" && codes.TryGetValue(Field("code") ?? "", out bool used)) {
         if (used) { status = 410; return Json(new { error = "This setup code was already used." }); }
         codes[Field("code")] = true;
-        string baseUri = request.Url.GetLeftPart(UriPartial.Authority) + "/", deviceId = "pc-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
+        string deviceId = "pc-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
         string challenge = Random(), token = Random();
         devices[Field("device_name") ?? ""] = deviceId;
         challenges.Add(challenge);

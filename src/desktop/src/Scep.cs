@@ -29,7 +29,6 @@ namespace EldeLio.Setup {
 
         public static byte[] Fetch(string url, byte[] body, string contentType) {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.Timeout = 60000;
             if (body != null) {
                 request.Method = "POST";
                 request.ContentType = contentType;

@@ -355,6 +355,7 @@ foreach ($folder in $env:OU_DESKTOP, $env:OU_START) {
             return text.Length > 300 ? text.Substring(0, 300) : text;
         }
     }
+
     /// <summary>A setup step that failed, with a message for the person.</summary>
     internal sealed class SetupException : Exception {
         public SetupException(string message) : base(message) { }
