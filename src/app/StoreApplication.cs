@@ -32,7 +32,7 @@ namespace EldeLio.Setup {
    string brand = Machine.Registered("DisplayName");
    return brand == null ? null : new State { Brand = brand, Connection = Machine.Registered("Connection"), Portal = Machine.Registered("Portal") };
   }
-  public static void SaveState(string json) { Directory.CreateDirectory(Machine.DataFolder); File.WriteAllText(Path.Combine(Machine.DataFolder, "install.json"), json); }
+  public static void SaveState(string json) { Directory.CreateDirectory(Machine.DataFolder); File.WriteAllText(State.FilePath, json); }
   public static void OpenPortal(string url) { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
   public static async Task<int> ConfigureCode(string code, Action<string> progress, CancellationToken cancel) {
    Machine.CopyProgram();

@@ -53,7 +53,7 @@ namespace EldeLio.Setup {
         public bool SmartNameResolutionChanged { get; set; }
         public DateTime InstalledAt { get; set; }
 
-        static string FilePath { get { return Path.Combine(Machine.DataFolder, "install.json"); } }
+        internal static string FilePath { get { return Path.Combine(Machine.DataFolder, "install.json"); } }
 
         public static State Load() {
             if (!File.Exists(FilePath)) return null;
