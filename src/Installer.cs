@@ -58,7 +58,7 @@ $epoch = [int][DateTimeOffset]::UtcNow.ToUnixTimeSeconds()
 $events = New-Object System.Collections.ArrayList
 function Add-Event($key, $kind, $detail) { if ($events.Count -lt 24) { [void]$events.Add([ordered]@{ key = $key; kind = $kind; at = $epoch; detail = $detail }) } }
 function New-Items($now, $old, $limit) { $o = @{}; foreach ($x in @($old)) { $o[[string]$x] = 1 }; return @($now | Where-Object { -not $o.ContainsKey([string]$_) } | Select-Object -First $limit) }
-if (-not $state) { $state = [pscustomobject]@{ seen = @(); roots = @(); tools = @(); usb = @(); wifi = @{} } }
+if (-not $state) { $state = [pscustomobject]@{ seen = @(); roots = @(); tools = @(); usb = @(); wifi = $null } }
 $ourTask = '\' + $env:OU_BRAND_KEY + '\'
 
 $startup = @()

@@ -62,7 +62,7 @@ public class ReportTests : IDisposable
         foreach (string section in new[] { "{\"v\":1,", "\"os\":", "\"defender\":", "\"firewall\":", "\"disk\":", "\"exposure\":", "\"dns\":", "\"vpn\":", "\"events\":" })
             Assert.Contains(section, report);
         Assert.DoesNotContain("tracker_nearby", report);
-        Assert.True(File.Exists(Data("posture-state.json")));
+        Assert.Matches("\"wifi\":{\"net:[0-9a-f]{16}\":\\[\"ap:", File.ReadAllText(Data("posture-state.json"))); // the network and its access point
         Assert.False(File.Exists(Data("posture-state.next")));
         Assert.Matches("  sent, [0-9]+ events, [0-9]+ s$", LastLog());
 
