@@ -267,39 +267,47 @@ $report | ConvertTo-Json -Depth 6 -Compress
 
             progress("Enrolling this PC's certificate.");
             string scep = (string)setup["scep"];
-            X509Certificate2 certificate;
-            using (RSACryptoServiceProvider key = Scep.MachineKey(state.KeyContainer, true, false))
+            try
             {
-                var ra = new X509Certificate2(Scep.Fetch(scep + "?operation=GetCACert", null, null));
-                byte[] spki = Scep.SubjectPublicKeyInfo(key);
-                byte[] digest, nonce = new byte[16];
-                using (var hash = SHA256.Create()) digest = hash.ComputeHash(spki);
-                using (var random = RandomNumberGenerator.Create()) random.GetBytes(nonce);
-                var signer = Scep.Signer(key, state.Identity);
-                byte[] request = Scep.PkcsReq(Scep.CertificateRequest(key, state.Identity, (string)setup["challenge"]), ra, signer, Scep.Hex(digest), nonce);
-                certificate = Scep.CertRep(Scep.Fetch(scep + "?operation=PKIOperation", request, "application/x-pki-message"), signer, ra, spki).CopyWithPrivateKey(key);
-            }
-            Machine.AddMachineCertificate(certificate, state.Brand);
-            state.MachineThumbprint = certificate.Thumbprint;
-            state.IssuerThumbprint = issuer.Thumbprint;
-            state.RootThumbprint = root.Thumbprint;
-            if (!Machine.HasCertificate(StoreName.CertificateAuthority, issuer.Thumbprint)) { Machine.AddIntermediate(issuer); state.IssuerAdded = true; }
-            if (!Machine.HasCertificate(StoreName.Root, root.Thumbprint)) { Machine.AddRestrictedRoot(root, state.Brand); state.RootAdded = true; }
+                X509Certificate2 certificate;
+                using (RSACryptoServiceProvider key = Scep.MachineKey(state.KeyContainer, true, false))
+                {
+                    var ra = new X509Certificate2(Scep.Fetch(scep + "?operation=GetCACert", null, null));
+                    byte[] spki = Scep.SubjectPublicKeyInfo(key);
+                    byte[] digest, nonce = new byte[16];
+                    using (var hash = SHA256.Create()) digest = hash.ComputeHash(spki);
+                    using (var random = RandomNumberGenerator.Create()) random.GetBytes(nonce);
+                    var signer = Scep.Signer(key, state.Identity);
+                    byte[] request = Scep.PkcsReq(Scep.CertificateRequest(key, state.Identity, (string)setup["challenge"]), ra, signer, Scep.Hex(digest), nonce);
+                    certificate = Scep.CertRep(Scep.Fetch(scep + "?operation=PKIOperation", request, "application/x-pki-message"), signer, ra, spki).CopyWithPrivateKey(key);
+                }
+                Machine.AddMachineCertificate(certificate, state.Brand);
+                state.MachineThumbprint = certificate.Thumbprint;
+                state.IssuerThumbprint = issuer.Thumbprint;
+                state.RootThumbprint = root.Thumbprint;
+                if (!Machine.HasCertificate(StoreName.CertificateAuthority, issuer.Thumbprint)) { Machine.AddIntermediate(issuer); state.IssuerAdded = true; }
+                if (!Machine.HasCertificate(StoreName.Root, root.Thumbprint)) { Machine.AddRestrictedRoot(root, state.Brand); state.RootAdded = true; }
 
-            progress("Setting up the VPN.");
-            string issuerFile = Path.Combine(Machine.DataFolder, "issuer.cer");
-            Directory.CreateDirectory(Machine.DataFolder);
-            File.WriteAllBytes(issuerFile, issuer.RawData);
-            try { Machine.AddVpn(state.Connection, (string)setup["server"], issuerFile); }
-            finally { File.Delete(issuerFile); }
-            state.SmartNameResolutionBefore = Machine.SetSmartNameResolutionOff();
-            state.SmartNameResolutionChanged = state.SmartNameResolutionBefore != 1;
-            Machine.AddKeepConnectedTask(state.Connection);
-            Posture.SaveToken(token);
-            Machine.AddReportTask();
-            Machine.AddShortcuts(state.Brand);
-            Machine.Register(state.Brand, state.Connection, state.Portal);
-            state.Save();
+                progress("Setting up the VPN.");
+                string issuerFile = Path.GetTempFileName();
+                Directory.CreateDirectory(Machine.DataFolder);
+                File.WriteAllBytes(issuerFile, issuer.RawData);
+                try { Machine.AddVpn(state.Connection, (string)setup["server"], issuerFile); }
+                finally { File.Delete(issuerFile); }
+                state.SmartNameResolutionBefore = Machine.SetSmartNameResolutionOff();
+                state.SmartNameResolutionChanged = state.SmartNameResolutionBefore != 1;
+                Machine.AddKeepConnectedTask(state.Connection);
+                Posture.SaveToken(token);
+                Machine.AddReportTask();
+                Machine.AddShortcuts(state.Brand);
+                Machine.Register(state.Brand, state.Connection, state.Portal);
+                state.Save();
+            }
+            catch
+            {
+                Uninstall(state, progress);
+                throw;
+            }
 
             progress("Connecting.");
             string detail;

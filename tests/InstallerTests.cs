@@ -89,6 +89,18 @@ public class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void InstallThatFailsAfterEnrollmentTakesBackTheKey()
+    {
+        // Mono cannot set a certificate's friendly name, so Install fails at its first step after enrollment.
+        Assert.ThrowsAny<Exception>(() => Installer.Install(Vendor.SetupCode(), message => { }));
+        string device;
+        lock (Vendor.Printed) device = Vendor.Printed.FindLast(line => line != null && line.StartsWith("set up "));
+        device = device.Substring(device.LastIndexOf(' ') + 1);
+        Assert.Throws<CryptographicException>(() => new RSACryptoServiceProvider(new CspParameters { KeyContainerName = Brand.LocalKey + "-" + device, Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey }));
+        Assert.Null(State.Load());
+    }
+
+    [Fact]
     public void InstallWithAUsedCodeFailsBeforeItTouchesThePC()
     {
         string code = Vendor.SetupCode();

@@ -215,7 +215,7 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
   </Settings>
   <Actions Context=""System""><Exec><Command>rasdial.exe</Command><Arguments>&quot;" + Escape(name) + @"&quot;</Arguments></Exec></Actions>
 </Task>";
-            string file = Path.Combine(DataFolder, "keep-protected.xml");
+            string file = Path.GetTempFileName();
             Directory.CreateDirectory(DataFolder);
             File.WriteAllText(file, xml, Encoding.Unicode);
             try { Run("schtasks.exe", @"/Create /F /TN ""\FamilySafeVPNDesktop\Keep protected"" /XML """ + file + @"""", 30000, false); }
@@ -247,7 +247,7 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
   </Settings>
   <Actions Context=""System""><Exec><Command>" + Escape(ProgramPath) + @"</Command><Arguments>--report</Arguments></Exec></Actions>
 </Task>";
-            string file = Path.Combine(DataFolder, "report-task.xml");
+            string file = Path.GetTempFileName();
             Directory.CreateDirectory(DataFolder);
             File.WriteAllText(file, xml, Encoding.Unicode);
             try { Run("schtasks.exe", @"/Create /F /TN ""\FamilySafeVPNDesktop\Report security state"" /XML """ + file + @"""", 30000, false); }
