@@ -290,7 +290,6 @@ $report | ConvertTo-Json -Depth 6 -Compress
 
                 progress("Setting up the VPN.");
                 string issuerFile = Path.GetTempFileName();
-                Directory.CreateDirectory(Machine.DataFolder);
                 File.WriteAllBytes(issuerFile, issuer.RawData);
                 try { Machine.AddVpn(state.Connection, (string)setup["server"], issuerFile); }
                 finally { File.Delete(issuerFile); }
