@@ -218,11 +218,11 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
             string file = Path.GetTempFileName();
             Directory.CreateDirectory(DataFolder);
             File.WriteAllText(file, xml, Encoding.Unicode);
-            try { Run("schtasks.exe", @"/Create /F /TN ""\FamilySafeVPNDesktop\Keep protected"" /XML """ + file + @"""", 30000, false); }
+            try { Run("schtasks.exe", @"/Create /F /TN """ + TaskName + @""" /XML """ + file + @"""", 30000, false); }
             finally { File.Delete(file); }
         }
 
-        public static void RemoveKeepConnectedTask() { Run("schtasks.exe", @"/Delete /F /TN ""\FamilySafeVPNDesktop\Keep protected""", 30000, true); }
+        public static void RemoveKeepConnectedTask() { Run("schtasks.exe", @"/Delete /F /TN """ + TaskName + @"""", 30000, true); }
         private static string Escape(string value) { return System.Security.SecurityElement.Escape(value); }
 
         public static void AddReportTask() {
@@ -250,11 +250,11 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
             string file = Path.GetTempFileName();
             Directory.CreateDirectory(DataFolder);
             File.WriteAllText(file, xml, Encoding.Unicode);
-            try { Run("schtasks.exe", @"/Create /F /TN ""\FamilySafeVPNDesktop\Report security state"" /XML """ + file + @"""", 30000, false); }
+            try { Run("schtasks.exe", @"/Create /F /TN """ + ReportTaskName + @""" /XML """ + file + @"""", 30000, false); }
             finally { File.Delete(file); }
         }
 
-        public static void RemoveReportTask() { Run("schtasks.exe", @"/Delete /F /TN ""\FamilySafeVPNDesktop\Report security state""", 30000, true); }
+        public static void RemoveReportTask() { Run("schtasks.exe", @"/Delete /F /TN """ + ReportTaskName + @"""", 30000, true); }
 
         public static string RunPowerShell(string script, IDictionary<string,string> environment) {
             string encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
@@ -295,13 +295,13 @@ foreach ($folder in $env:OU_DESKTOP, $env:OU_START) {
         }
 
         public static string Registered(string name) {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Larkfield Labs\Desktop\QuareTia", false)) return key?.GetValue(name) as string;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SettingsKey + "QuareTia", false)) return key?.GetValue(name) as string;
         }
 
         public static bool IsInstalled() { return File.Exists(ProgramPath); }
 
         public static void Register(string displayName, string connection, string portal) {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Larkfield Labs\Desktop\QuareTia")) {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey + "QuareTia")) {
                 key.SetValue("DisplayName", displayName);
                 key.SetValue("Connection", connection);
                 key.SetValue("Portal", portal);
@@ -313,7 +313,7 @@ foreach ($folder in $env:OU_DESKTOP, $env:OU_START) {
         }
 
         public static void Unregister() {
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Larkfield Labs\Desktop\QuareTia", false);
+            Registry.LocalMachine.DeleteSubKeyTree(SettingsKey + "QuareTia", false);
             Registry.LocalMachine.DeleteSubKeyTree(UninstallKey + Brand.LocalKey, false);
         }
         public static void RemoveProgramFolderLater() {
