@@ -176,17 +176,17 @@ $report | ConvertTo-Json -Depth 6 -Compress
                 problem = "the collector printed no data: " + said.Substring(0, Math.Min(160, said.Length));
                 return null;
             }
-            var json_serializer = new JavaScriptSerializer { MaxJsonLength = 1048576 };
-            var report = json_serializer.Deserialize<Dictionary<string, object>>(json);
+            var serializer = new JavaScriptSerializer { MaxJsonLength = 1048576 };
+            var report = serializer.Deserialize<Dictionary<string, object>>(json);
             var events = new List<object>();
             object found;
             if (report.TryGetValue("events", out found) && found is System.Collections.IEnumerable e)
                 foreach (object o in e) events.Add(o);
-            foreach (var wake in Ble.Scan())
-                if (events.Count < 30) events.Add(wake);
+            foreach (var sighting in Ble.Scan())
+                if (events.Count < 30) events.Add(sighting);
             report["events"] = events;
             count = events.Count;
-            return json_serializer.Serialize(report);
+            return serializer.Serialize(report);
         }
 
         private static void Log(string outcome)
@@ -448,8 +448,8 @@ $report | ConvertTo-Json -Depth 6 -Compress
         {
             var ra = new X509Certificate2(File.ReadAllBytes(Path.Combine(folder, "ra.der")));
             string name = Environment.GetEnvironmentVariable("OU_SELF_TEST_KEY") ?? ("self-test-" + Guid.NewGuid());
-            bool created = Environment.GetEnvironmentVariable("OU_SELF_TEST_KEY") != null;
-            using (var key = Scep.MachineKey(name, created, false))
+            bool keep = Environment.GetEnvironmentVariable("OU_SELF_TEST_KEY") != null;
+            using (var key = Scep.MachineKey(name, keep, false))
             {
                 byte[] spki = Scep.SubjectPublicKeyInfo(key);
                 string reply = Path.Combine(folder, "reply.der");

@@ -63,10 +63,10 @@ namespace EldeLio.Setup {
     secondary.Text = pairing?.NeedsDeviceRecovery == true ? "Use setup code" : pairing?.CanResume == true ? "Open browser" : "Sign in";
     secondary.Visible = !manual; fallback.Text = manual ? "Back to browser setup" : "I already have a setup code"; code.Visible = manual; return;
    }
-   bool protect = Machine.TunnelAddress(installed.Connection) != null;
-   title.Text = protect ? "This PC is protected" : "Not connected";
-   detail.Text = protect ? "Your " + displayBrand + " VPN is connected. Open your account to view protection and activity." : "Connect the VPN now, or review this PC's settings in your account.";
-   primary.Text = protect ? "Open the portal" : "Connect now"; secondary.Text = "Account and settings"; fallback.Text = "Remove this app in Windows Settings";
+   bool connected = Machine.TunnelAddress(installed.Connection) != null;
+   title.Text = connected ? "This PC is protected" : "Not connected";
+   detail.Text = connected ? "Your " + displayBrand + " VPN is connected. Open your account to view protection and activity." : "Connect the VPN now, or review this PC's settings in your account.";
+   primary.Text = connected ? "Open the portal" : "Connect now"; secondary.Text = "Account and settings"; fallback.Text = "Remove this app in Windows Settings";
   }
   async Task Primary() {
    if (installed != null) {
