@@ -84,7 +84,7 @@ namespace EldeLio.Setup {
                     Tracker t;
                     if (!store.Trackers.TryGetValue(id, out t)) store.Trackers[id] = t = new Tracker { Product = hit.Value, First = now };
                     t.Last = now; t.Scans++;
-                    if (!t.Places.Contains(place) && t.Places.Count < ScanSeconds) t.Places.Add(place);
+                    if (!t.Places.Contains(place) && t.Places.Count < 20) t.Places.Add(place);
                     int minutes = (int)((t.Last - t.First) / 60);
                     string day = DateTime.UtcNow.ToString("yyyyMMdd");
                     if (t.Scans >= NeededScans && minutes >= NeededMinutes && t.Places.Count >= NeededPlaces && !t.Reported.Contains(day)) {
