@@ -100,7 +100,7 @@ namespace EldeLio.Setup {
                 while (store.Trackers.Count > 300) store.Trackers.Remove(store.Trackers.OrderBy(x => x.Value.Last).First().Key);
 
                 Directory.CreateDirectory(Machine.DataFolder);
-                File.WriteAllText(StorePath, new JavaScriptSerializer().Serialize(store), UTF8Encoding.UTF8);
+                File.WriteAllText(StorePath, new JavaScriptSerializer().Serialize(store), Encoding.UTF8);
             } catch { }
             return seen;
         }

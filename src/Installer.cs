@@ -141,8 +141,7 @@ $report | ConvertTo-Json -Depth 6 -Compress
         public static void SaveToken(string token)
         {
             LockFolder();
-            var protectd = ProtectedData.Protect(Encoding.ASCII.GetBytes(token), null, DataProtectionScope.LocalMachine);
-            File.WriteAllBytes(TokenPath, protectd);
+            File.WriteAllBytes(TokenPath, ProtectedData.Protect(Encoding.ASCII.GetBytes(token), null, DataProtectionScope.LocalMachine));
         }
 
         public static void DeleteToken()
@@ -385,7 +384,7 @@ $report | ConvertTo-Json -Depth 6 -Compress
 
         private static int Preview(string file, bool launcher = false)
         {
-            using (Form f = launcher ? (Form)new StoreForm(true) : new StoreForm(true))
+            using (Form f = launcher ? new StoreForm(true) : new StoreForm(true))
             {
                 f.StartPosition = FormStartPosition.Manual;
                 f.Location = new System.Drawing.Point(-4000, -4000);

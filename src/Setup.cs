@@ -89,7 +89,7 @@ namespace EldeLio.Setup {
                 IntPtr ptr = Marshal.AllocHGlobal((int)requiredSize);
                 try {
                     if (!CertGetCertificateContextProperty(found[0].Handle, 9, ptr, ref requiredSize)) return false;
-                    byte[] value = new byte[(int)requiredSize];
+                    byte[] value = new byte[requiredSize];
                     Marshal.Copy(ptr, value, 0, (int)requiredSize);
                     return value.SequenceEqual(Der.Sequence(new byte[][] { Der.Oid("1.3.6.1.5.5.7.3.2") }));
                 } finally {
