@@ -216,7 +216,6 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
   <Actions Context=""System""><Exec><Command>rasdial.exe</Command><Arguments>&quot;" + Escape(name) + @"&quot;</Arguments></Exec></Actions>
 </Task>";
             string file = Path.GetTempFileName();
-            Directory.CreateDirectory(DataFolder);
             File.WriteAllText(file, xml, Encoding.Unicode);
             try { Run("schtasks.exe", @"/Create /F /TN """ + TaskName + @""" /XML """ + file + @"""", 30000, false); }
             finally { File.Delete(file); }
@@ -248,7 +247,6 @@ Get-VpnConnection -AllUserConnection -Name $name -ErrorAction SilentlyContinue |
   <Actions Context=""System""><Exec><Command>" + Escape(ProgramPath) + @"</Command><Arguments>--report</Arguments></Exec></Actions>
 </Task>";
             string file = Path.GetTempFileName();
-            Directory.CreateDirectory(DataFolder);
             File.WriteAllText(file, xml, Encoding.Unicode);
             try { Run("schtasks.exe", @"/Create /F /TN """ + ReportTaskName + @""" /XML """ + file + @"""", 30000, false); }
             finally { File.Delete(file); }

@@ -62,6 +62,7 @@ public class InstallerTests : IDisposable
         state.SmartNameResolutionChanged = state.SmartNameResolutionBefore != 1;
         Machine.AddKeepConnectedTask(state.Connection);
         Machine.AddReportTask();
+        Directory.CreateDirectory(Machine.DataFolder); // as Posture.SaveToken does
         File.WriteAllBytes(Path.Combine(Machine.DataFolder, "report.key"), ProtectedData.Protect(Encoding.ASCII.GetBytes(new string('t', 43)), null, DataProtectionScope.LocalMachine));
         File.WriteAllText(Path.Combine(Machine.DataFolder, "posture-state.json"), "{}");
         Machine.Register(state.Brand, state.Connection, state.Portal);
